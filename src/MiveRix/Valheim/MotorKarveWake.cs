@@ -88,9 +88,9 @@ internal sealed class MotorKarveWake : MonoBehaviour
         // because it is passed by reference the vanilla wake code sees the wake as off.
         emitting = emitting && flattenedVelocity.sqrMagnitude > 1.25f * 1.25f;
         var speed = emitting ? flattenedVelocity.magnitude : 0f;
-        // The ocean boost rises only at the full speed setting, going from 0 at speed 6 to 1 at
-        // speed 16; at 11 it is 0.5.
-        var oceanConfidence = ship.GetSpeedSetting() == Ship.Speed.Full
+        // The ocean boost rises only at the full speed setting and in the ocean gear, going from 0
+        // at speed 6 to 1 at speed 16; at 11 it is 0.5.
+        var oceanConfidence = ship.GetSpeedSetting() is Ship.Speed.Full or MotorKarve.OceanGear
             ? Mathf.InverseLerp(6f, 16f, speed)
             : 0f;
         // The blends move at most 2 and 1.6 per second, so a full swing takes 0.5 and 0.625
