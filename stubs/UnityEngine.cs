@@ -44,11 +44,6 @@ namespace UnityEngine
             return copy;
         }
 
-        /// <summary>
-        /// Copies the hierarchy, then every component's fields but [NonSerialized] ones, pointing
-        /// references to objects of the copied hierarchy at their copies, and wakes the copy when
-        /// it is active.
-        /// </summary>
         public static GameObject Instantiate(GameObject original, Transform parent)
         {
             var copy = Copy(original, parent);
@@ -56,6 +51,10 @@ namespace UnityEngine
             return copy;
         }
 
+        /// <summary>
+        /// Copies the hierarchy, then every component's fields but [NonSerialized] ones, pointing
+        /// references to objects of the copied hierarchy at their copies. The copy is not woken.
+        /// </summary>
         private static GameObject Copy(GameObject original, Transform parent)
         {
             var copies = new Dictionary<Object, Object>();
@@ -103,10 +102,16 @@ namespace UnityEngine
 
         public T AddComponent<T>() where T : Component
         {
-            var component = (T)Activator.CreateInstance(typeof(T), true);
+            var component = (T)Attach(typeof(T));
+            if (activeInHierarchy) component.Wake();
+            return component;
+        }
+
+        private Component Attach(Type type)
+        {
+            var component = (Component)Activator.CreateInstance(type, true);
             component.owner = this;
             components.Add(component);
-            if (activeInHierarchy) component.Wake();
             return component;
         }
 
@@ -168,10 +173,7 @@ namespace UnityEngine
             copies[transform] = copy.transform;
             foreach (var component in components.Skip(1))
             {
-                var target = (Component)Activator.CreateInstance(component.GetType(), true);
-                target.owner = copy;
-                copy.components.Add(target);
-                copies[component] = target;
+                copies[component] = copy.Attach(component.GetType());
             }
             foreach (var child in transform.children.ToList())
             {
