@@ -113,18 +113,21 @@ public sealed class MotorKarveHost : IDisposable
         Engine.Step();
     }
 
+    /// <summary>The ship's speed along its heading.</summary>
+    public static float Forward(Ship ship) =>
+        Vector3.Dot(ship.GetComponent<Rigidbody>().linearVelocity, ship.transform.forward);
+
     /// <summary>What the player at the ship's helm sees, with the messages shown since the last report.</summary>
     public string Report(Ship ship)
     {
         var setting = ship.GetSpeedSetting();
-        var forward = Vector3.Dot(ship.GetComponent<Rigidbody>().linearVelocity, ship.transform.forward);
         Heightmap.GetHeight(ship.transform.position, out var ground);
         var glow = ship.transform.Find("Bow lantern/Lantern glow");
         var messages = MessageHud.instance.m_shown.Skip(messagesSeen).ToList();
         messagesSeen += messages.Count;
         return string.Format(CultureInfo.InvariantCulture,
             "speed {0}, forward {1:F1}, depth {2:F1}, lantern {3}\n  hover: {4}\n  messages: {5}",
-            setting > Ship.Speed.Full ? "Ocean gear" : setting.ToString(), forward,
+            setting > Ship.Speed.Full ? "Ocean gear" : setting.ToString(), Forward(ship),
             ZoneSystem.instance.m_waterLevel - ground, glow && glow.gameObject.activeSelf ? "lit" : "dark",
             ship.m_shipControlls.GetHoverText().Replace("\n", " / "), string.Join(" | ", messages));
     }

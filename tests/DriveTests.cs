@@ -3,6 +3,7 @@
  */
 using HarmonyLib;
 using MotorKarveExample;
+using static MotorKarveExample.MotorKarveHost;
 using UnityEngine;
 using Xunit;
 
@@ -11,9 +12,6 @@ namespace MotorKarveMod.Tests;
 public sealed class DriveTests
 {
     private const Ship.Speed OceanGear = (Ship.Speed)5;
-
-    internal static float Forward(Ship ship) =>
-        Vector3.Dot(ship.GetComponent<Rigidbody>().linearVelocity, ship.transform.forward);
 
     internal static void SailTo(MotorKarveHost host, Ship ship, float z)
     {
