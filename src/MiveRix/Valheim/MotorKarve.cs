@@ -453,9 +453,9 @@ namespace MiveRix.Valheim
     internal static class MotorKarveHelm
     {
         /// <summary>
-        /// Same name as MotorKarve.PrefabName, hashed so it can be compared with network records.
+        /// MotorKarve.PrefabName, hashed so it can be compared with network records.
         /// </summary>
-        private static readonly int PrefabHash = "VE_MotorKarve".GetStableHashCode();
+        private static readonly int PrefabHash = MotorKarve.PrefabName.GetStableHashCode();
         /// <summary>
         /// Delegate bound to the player's non-public TakeInput method, so the helm check follows
         /// the game's own input gating.
@@ -548,7 +548,7 @@ namespace MiveRix.Valheim
         {
             ship = GetComponent<Ship>();
             view = GetComponent<ZNetView>();
-            glow = transform.Find("Bow lantern/Lantern glow")?.gameObject;
+            glow = transform.Find(LanternName + "/" + GlowName)?.gameObject;
             if (view.IsValid())
             {
                 // The handler is registered only with a valid view. Without one, neither requests

@@ -55,7 +55,7 @@ internal static class MotorKarvePiece
         // its mixer group.
         if (effects && effects.m_sailSound) effects.m_sailSound.mute = true;
 
-        var pivot = new GameObject("Motor paddle wheel") { layer = prefab.layer };
+        var pivot = new GameObject(MotorKarve.PaddleWheelName) { layer = prefab.layer };
         pivot.transform.SetParent(hull, false);
         // The wheel hub sits 0.64 behind the rudder along z, at the collider's centre height. The
         // axle, paddles and spokes all hang from this pivot.
@@ -82,7 +82,7 @@ internal static class MotorKarvePiece
             effects.gameObject.AddComponent<MotorKarveWake>();
         }
         var housing = TimberModel.AddTimber(
-            hull, "Drive housing", new Vector3(
+            hull, MotorKarve.DriveHousingName, new Vector3(
                 0f, hullCenter.y + 0.51f, rudder.z - 0.2f),
             new Vector3(0.66f, 0.29f, 0.55f), material, prefab.layer);
         // Tilted 8 degrees about x, so the housing pitches instead of sitting flat.

@@ -49,7 +49,7 @@ internal static class MotorKarveRegistration
         }
 
         // If Configure fails, the clone already exists but is never passed to PieceManager.
-        var prefab = prefabManager.CreateClonedPrefab("VE_MotorKarve", karve);
+        var prefab = prefabManager.CreateClonedPrefab(MotorKarve.PrefabName, karve);
         if (!MotorKarvePiece.Configure(prefab, wood))
         {
             logger.LogError("Could not configure the motor karve.");

@@ -86,7 +86,7 @@ internal sealed class MotorKarveWake : MonoBehaviour
         flattenedVelocity.y = 0f;
         // Vertical motion is ignored. Below a horizontal speed of 1.25 the flag is cleared, and
         // because it is passed by reference the vanilla wake code sees the wake as off.
-        emitting = emitting && flattenedVelocity.sqrMagnitude > 1.25f * 1.25f;
+        emitting = emitting && flattenedVelocity.sqrMagnitude > MinimumSpeed * MinimumSpeed;
         var speed = emitting ? flattenedVelocity.magnitude : 0f;
         // The ocean boost rises only at the full speed setting and in the ocean gear, going from 0
         // at speed 6 to 1 at speed 16; at 11 it is 0.5.
