@@ -134,7 +134,7 @@ namespace MiveRix.Valheim
             // Speeds are in the units of the rigidbody's velocity. Full and the ocean gear share
             // one line, and the difference between them comes only from oceanSpeedBonus. That
             // bonus ramps from 0 to 7, so top speed moves from 11 to 18.
-            float baseSpeed = speed switch
+            return speed switch
             {
                 Ship.Speed.Back => -2.6f,
                 Ship.Speed.Slow => 3.0f,
@@ -142,7 +142,6 @@ namespace MiveRix.Valheim
                 Ship.Speed.Full or OceanGear => 11.0f + oceanSpeedBonus,
                 _ => 0.0f
             };
-            return baseSpeed;
         }
 
         private void UpdateDrive(Ship ship, Ship.Speed speed, float timeStep, float oceanDepth, bool inOcean)
