@@ -431,9 +431,9 @@ namespace MiveRix.Valheim
                 float streamNoise = 0.07f * Mathf.Sin(293f * Mathf.PI * 2f * time) +
                                    0.05f * Mathf.Sin(421f * Mathf.PI * 2f * time);
                 // Slow 11 Hz swell between 0.66 and 1.0 that scales the pulsed part.
-                float echo = 0.83f + 0.17f * Mathf.Cos(11f * Mathf.PI * 2f * time);
+                float swell = 0.83f + 0.17f * Mathf.Cos(11f * Mathf.PI * 2f * time);
                 samples[index] = engineFundamental +
-                    echo * cam * (exhaust + streamNoise);
+                    swell * cam * (exhaust + streamNoise);
             }
             return engineLoop = CreateClip("Motor karve engine", samples, EngineSampleRate);
         }
@@ -642,16 +642,16 @@ namespace MiveRix.Valheim
             TimberModel.AddTimber(root, "Amber lens", Vector3.up * 0.53f,
                 new Vector3(0.19f, 0.24f, 0.16f), amber, layer);
 
-            GameObject lit = new GameObject(GlowName) { layer = layer };
+            GameObject glow = new GameObject(GlowName) { layer = layer };
             // The glow, with both lights under it, starts inactive. It shows only after Awake or
             // LateUpdate finds a lit record.
-            lit.SetActive(false);
-            lit.transform.SetParent(root, false);
-            TimberModel.AddTimber(lit.transform, "Lit lens", Vector3.up * 0.53f,
+            glow.SetActive(false);
+            glow.transform.SetParent(root, false);
+            TimberModel.AddTimber(glow.transform, "Lit lens", Vector3.up * 0.53f,
                 new Vector3(0.20f, 0.25f, 0.17f), flame, layer);
 
             GameObject beam = new GameObject("Forward beam") { layer = layer };
-            beam.transform.SetParent(lit.transform, false);
+            beam.transform.SetParent(glow.transform, false);
             beam.transform.localPosition = new Vector3(0f, 0.54f, 0.16f);
             // The spot beam points forward, tilted 13 degrees downward toward the water ahead.
             beam.transform.localRotation = Quaternion.Euler(13f, 0f, 0f);
@@ -662,10 +662,10 @@ namespace MiveRix.Valheim
             beamLight.spotAngle = 90f;
             beamLight.intensity = 3.2f;
 
-            GameObject local = new GameObject("Deck light") { layer = layer };
-            local.transform.SetParent(lit.transform, false);
-            local.transform.localPosition = new Vector3(0f, 0.59f, -0.15f);
-            Light bounce = local.AddComponent<Light>();
+            GameObject deck = new GameObject("Deck light") { layer = layer };
+            deck.transform.SetParent(glow.transform, false);
+            deck.transform.localPosition = new Vector3(0f, 0.59f, -0.15f);
+            Light bounce = deck.AddComponent<Light>();
             bounce.type = LightType.Point;
             bounce.color = new Color(1f, 0.65f, 0.33f);
             bounce.range = 5f;

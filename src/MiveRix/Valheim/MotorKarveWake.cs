@@ -90,7 +90,7 @@ internal sealed class MotorKarveWake : MonoBehaviour
         var speed = emitting ? flattenedVelocity.magnitude : 0f;
         // The ocean boost rises only at the full speed setting and in the ocean gear, going from 0
         // at speed 6 to 1 at speed 16; at 11 it is 0.5.
-        var oceanConfidence = ship.GetSpeedSetting() is Ship.Speed.Full or MotorKarve.OceanGear
+        var oceanTarget = ship.GetSpeedSetting() is Ship.Speed.Full or MotorKarve.OceanGear
             ? Mathf.InverseLerp(6f, 16f, speed)
             : 0f;
         // The blends move at most 2 and 1.6 per second, so a full swing takes 0.5 and 0.625
@@ -99,7 +99,7 @@ internal sealed class MotorKarveWake : MonoBehaviour
         var nextSpeedBlend = Mathf.MoveTowards(
             speedBlend, Mathf.InverseLerp(
                 MinimumSpeed, 17f, speed), 2f * timeStep);
-        var nextOceanBlend = Mathf.MoveTowards(oceanBlend, oceanConfidence,
+        var nextOceanBlend = Mathf.MoveTowards(oceanBlend, oceanTarget,
             1.6f * timeStep);
         if (nextSpeedBlend == speedBlend && nextOceanBlend == oceanBlend) return;
         speedBlend = nextSpeedBlend;
