@@ -11,8 +11,6 @@ namespace MotorKarveMod.Tests;
 
 public sealed class DriveTests
 {
-    private const Ship.Speed OceanGear = (Ship.Speed)5;
-
     internal static void SailTo(MotorKarveHost host, Ship ship, float z)
     {
         while (ship.transform.position.z < z) host.Wait(0.02f);
@@ -69,7 +67,7 @@ public sealed class DriveTests
         Assert.Equal(Ship.Speed.Full, boat.GetSpeedSetting());
         host.Net.m_uid = 1L;
         host.Play("forward");
-        Assert.Equal(OceanGear, boat.GetSpeedSetting());
+        Assert.Equal(MiveRix.Valheim.MotorKarve.OceanGear, boat.GetSpeedSetting());
         Assert.Equal("Ocean gear", shown[^1]);
         host.Wait(2.5f);
         Assert.InRange(Forward(boat), 17f, 18f);
